@@ -60,6 +60,8 @@ namespace ImageJoiner
 			nMinFormHeight_ = Height;          
 
 			AllowDrop = true;
+			// The grid is laid out in fixed pixels, so the designer layout is kept unscaled.
+			AutoScale = false;
 
 			// Builds the starting grid from the spinner defaults (2 wide, 1 high).
 			ChangeSize();
