@@ -486,9 +486,19 @@ namespace ImageJoiner
 
 			// Create the image and prepare to draw the source images onto it
 			Cursor = Cursors.WaitCursor;
-			// int.Parse throws on empty or non-numeric text, and nothing here catches it.
-			int nImageWidth = int.Parse(txtImageWidth_.Text);
-			int nImageHeight = int.Parse(txtImageHeight_.Text);
+			int nImageWidth, nImageHeight;
+			try
+			{
+				nImageWidth = int.Parse(txtImageWidth_.Text);
+				nImageHeight = int.Parse(txtImageHeight_.Text);
+			}
+			catch (FormatException)
+			{
+				Cursor = Cursors.Default;
+				MessageBox.Show("The image width and height must be whole numbers.",
+								"Invalid image size");
+				return;
+			}
 			// The output is the tile size times the grid size, e.g. 800x600 tiles in a 2x1 grid
 			// give a 1600x600 picture.
 			Image image = new Bitmap(nImageWidth * cXSize, nImageHeight * cYSize);
@@ -521,6 +531,8 @@ namespace ImageJoiner
 			// Now save it
 			if (strFilename.EndsWith(".jpg") || strFilename.EndsWith(".JPG"))
 				PictureTools.ExportJPEG(image, strFilename);
+			else if (strFilename.EndsWith(".bmp") || strFilename.EndsWith(".BMP"))
+				image.Save(strFilename, System.Drawing.Imaging.ImageFormat.Bmp);
 			else
 				image.Save(strFilename);
 

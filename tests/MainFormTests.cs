@@ -167,6 +167,18 @@ namespace ImageJoiner.Tests
 			Assert.Equal(3, arJpeg[nTable + 5]);
 			using (Bitmap joined = new Bitmap(strJpg))
 				Assert.Equal(ImageFormat.Jpeg, joined.RawFormat);
+
+			string strBmp = Path.Combine(strDir_, "joined.bmp");
+			Assert.Single(Answering(Menu("Create Joined Image").PerformClick, strBmp));
+			using (Bitmap joined = new Bitmap(strBmp))
+				Assert.Equal(ImageFormat.Bmp, joined.RawFormat);
+
+			// A tile size that is not a number is reported and nothing is written.
+			string strUnsized = Path.Combine(strDir_, "unsized.png");
+			form_.Controls["txtImageWidth_"].Text = "";
+			Assert.Equal("Invalid image size", Answering(Menu("Create Joined Image").PerformClick, strUnsized, "OK").Last());
+			Assert.False(File.Exists(strUnsized));
+			Assert.Equal(Cursors.Default, form_.Cursor);
 		}
 
 		[Fact]
