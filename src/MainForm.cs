@@ -442,16 +442,16 @@ namespace ImageJoiner
 
 		private void ChooseSourceImages()
 		{
-			// With a full grid, opening new files replaces them all; with gaps, new files only
-			// fill the gaps.
-			if (!HaveSomeEmpty())
-				ClearImages();
-
 			OpenFileDialog	dlgOpen = new OpenFileDialog();
 			dlgOpen.Filter = "JPEG (*.jpg)|*.jpg|Bitmap (*.bmp)|*.bmp|All files|*.*";
 			dlgOpen.Multiselect = true;
 			if (dlgOpen.ShowDialog() == DialogResult.OK)
 			{
+				// With a full grid, opening new files replaces them all; with gaps, new files only
+				// fill the gaps.
+				if (!HaveSomeEmpty())
+					ClearImages();
+
 				Cursor = Cursors.WaitCursor;
 				for (int i=0; i < dlgOpen.FileNames.Length; i++)
 				{			
@@ -538,6 +538,7 @@ namespace ImageJoiner
 
 
 			// Clean up
+			g.Dispose();
 			image.Dispose();
 			Cursor = Cursors.Default;
 
