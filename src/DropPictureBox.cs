@@ -58,9 +58,11 @@ namespace ImageJoiner
 		{
 			try
 			{
+				Image imageOld = Image;
 				Image = PictureTools.ScaleImage(Width, Height, strFilename);
 				// Set after the image so that a file that fails to load leaves the tile empty.
 				Tag = strFilename;
+				if (imageOld != null) imageOld.Dispose();
 			}
 			catch (ArgumentException)
 			{
@@ -71,8 +73,10 @@ namespace ImageJoiner
 
 		public void Clear()
 		{
+			Image imageOld = Image;
 			Tag = null;
 			Image = null;
+			if (imageOld != null) imageOld.Dispose();
 		}
 	}
 }
