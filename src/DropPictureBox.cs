@@ -29,8 +29,7 @@ namespace ImageJoiner
 		{
 			try
 			{
-				Object obj = e.Data.GetData(DataFormats.FileDrop);
-				Array arNames = (Array) obj;
+				Array arNames = (Array) e.Data.GetData(DataFormats.FileDrop);
 				if (arNames.GetLength(0) >= 1)
 				{
 					// Only the first dropped file is used; any others are ignored.

@@ -319,8 +319,7 @@ namespace ImageJoiner
 
 			try
 			{
-				Object obj = e.Data.GetData(DataFormats.FileDrop);
-				Array arNames = (Array) obj;
+				Array arNames = (Array) e.Data.GetData(DataFormats.FileDrop);
 				// Each dropped file goes into the next empty tile; once every tile is full, the
 				// rest are dropped without a message.
 				for (int i=0; i < arNames.GetLength(0); i++)

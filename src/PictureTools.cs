@@ -36,9 +36,7 @@ namespace ImageJoiner
 			using (Image image = new Bitmap(strFilename))
 			{
 				// Stretches to exactly the given size without keeping the aspect ratio.
-				Image scaledImage = new Bitmap(image, new Size(nWidth, nHeight));
-
-				return scaledImage;
+				return new Bitmap(image, new Size(nWidth, nHeight));
 			}
 		}
 	}
